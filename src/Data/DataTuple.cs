@@ -44,8 +44,8 @@ namespace IXSALIA.Journal.TDO200.Communication.Data
             {
                 currentSensor = GetNextSensorType(sensorConfiguration, currentSensor);
 
-                // every two tuples should the time be incremented (normally done in case of a single sensor configuration) 
-                if (sensorConfiguration != SensorConfigurationType.BothSensorsActive || (!isFirstTuple && currentSensor == SensorType.FirstSensor))
+                // the first tuple keeps the start; then the time advances with every tuple of a single sensor or every pair of both
+                if (!isFirstTuple && (sensorConfiguration != SensorConfigurationType.BothSensorsActive || currentSensor == SensorType.FirstSensor))
                 {
                     carry += timeSpan;
                 }

@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace IXSALIA.Utils
+{
+    /// <summary>
+    /// Helpers for showing bytes.
+    /// </summary>
+    public static class ByteUtils
+    {
+        /// <summary>
+        /// Returns the bytes as hex text, two upper case digits a byte.
+        /// </summary>
+        public static string ToHexString(IEnumerable<byte> bytes)
+        {
+            return string.Concat(bytes.Select(b => b.ToString("X2")));
+        }
+    }
+}
