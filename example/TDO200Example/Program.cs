@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using IXSALIA.Journal.TDO200.Communication;
+using IXSALIA.Journal.TDO200.Communication.FirmwareUpdate;
 using log4net.Config;
 
 namespace TDO200Example
@@ -11,13 +13,13 @@ namespace TDO200Example
     /// </summary>
     public static class Program
     {
-        private static readonly string[] Commands = { "version", "count", "read", "reset", "restore", "bootloader" };
+        private static readonly string[] Commands = { "version", "count", "read", "reset", "restore", "bootloader", "update" };
 
         public static async Task<int> Main(string[] args)
         {
-            if (args.Length < 2 || !Commands.Contains(args[1]))
+            if (args.Length < 2 || !Commands.Contains(args[1]) || (args[1] == "update" && args.Length < 3))
             {
-                Console.WriteLine("usage: TDO200Example <port> {0}", string.Join("|", Commands));
+                Console.WriteLine("usage: TDO200Example <port> {0} <firmware-file>", string.Join("|", Commands));
                 return 1;
             }
 
@@ -31,7 +33,7 @@ namespace TDO200Example
                 try
                 {
                     device.Connect(args[0]);
-                    await Run(device, args[1]);
+                    await Run(device, args);
                     return 0;
                 }
                 catch (Exception e)
@@ -46,9 +48,9 @@ namespace TDO200Example
             }
         }
 
-        private static async Task Run(TDO200 device, string command)
+        private static async Task Run(TDO200 device, string[] args)
         {
-            switch (command)
+            switch (args[1])
             {
                 case "version":
                     Console.WriteLine("firmware version: {0}", await device.ReadFirmwareVersionAsync());
@@ -79,6 +81,16 @@ namespace TDO200Example
                 case "bootloader":
                     await device.StartBootloaderAsync();
                     Console.WriteLine("bootloader started");
+                    break;
+                case "update":
+                    await device.StartBootloaderAsync();
+                    var completed = new TaskCompletionSource<Exception>();
+                    var updater = new FirmwareUpdater(device, new FileInfo(args[2]));
+                    updater.ProgressChanged += (sender, e) => Console.WriteLine("update: {0} %", e.ProgressPercentage);
+                    updater.FirmwareUpdateCompleted += (sender, e) => completed.SetResult(e.Error);
+                    updater.Start();
+                    var error = await completed.Task;
+                    Console.WriteLine(error == null ? "done" : "error: " + error.Message);
                     break;
             }
         }

@@ -80,11 +80,11 @@ namespace IXSALIA.Journal.TDO200.Communication.FirmwareUpdate
                 // length that excludes itself; length bytes 0x00 0x10 give an 18-byte frame.
                 for (int pos = 0; pos < bytes.Length; pos += frameLength)
                 {
-                    // report the progress
-                    var percentFinished = (pos + frameLength)*100/bytes.Length;
-
                     // extract the 2-byte lenght value
                     frameLength = (bytes[pos]*256 + bytes[pos + 1]) + 2;
+
+                    // report the progress
+                    var percentFinished = (pos + frameLength)*100/bytes.Length;
 
                     byte[] frame = new byte[frameLength];
                     Array.Copy(bytes, pos, frame, 0, frameLength);

@@ -21,6 +21,7 @@ namespace Stubs
         private const int O_NOCTTY = 0x100;
         private const string DataSetMarker = "TDO200 Dataset ";
         private const int HeaderLines = 9;
+        private const byte Ack = 0x11;
 
         private readonly string dataFile;
         private readonly string firmwareVersion;
@@ -107,6 +108,7 @@ namespace Stubs
                             break;
                         case '!':
                             Answer("!");
+                            ReceiveFrames();
                             break;
                     }
                 }
@@ -115,6 +117,29 @@ namespace Stubs
             {
                 // the pseudo-terminal is closed
             }
+        }
+
+        /// <summary>
+        /// Updater mode: acknowledges each frame, two bytes of length n and then n bytes, until one
+        /// of length 0.
+        /// </summary>
+        private void ReceiveFrames()
+        {
+            int length;
+            do
+            {
+                var frame = new[] { ReadByte(), ReadByte() };
+                length = frame[0] * 256 + frame[1];
+                Array.Resize(ref frame, length + 2);
+                for (var pos = 2; pos < frame.Length; pos++)
+                {
+                    frame[pos] = ReadByte();
+                }
+                Frames.Add(frame);
+                Console.WriteLine("frame of {0} bytes", length);
+                master.WriteByte(Ack);
+                master.Flush();
+            } while (length > 0);
         }
 
         private byte ReadByte()

@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using IXSALIA.Journal.TDO200.Communication.Data;
+using IXSALIA.Journal.TDO200.Communication.FirmwareUpdate;
 using Stubs;
 using Xunit;
 
@@ -85,6 +87,43 @@ namespace IXSALIA.Journal.TDO200.Communication.Tests
         public async Task StartsTheBootloader()
         {
             await device.StartBootloaderAsync();
+        }
+
+        [Fact]
+        public async Task FlashesAFirmwareFileFrameByFrame()
+        {
+            // frames of 10, 18 and 6 bytes with their length bytes, then the last frame 0000
+            var frames = new[] { "0008" + new string('A', 16), "0010" + new string('B', 32), "0004C0FFEE42", "0000" };
+            var firmwareFile = Path.GetTempFileName();
+            File.WriteAllText(firmwareFile, string.Concat(frames));
+            var progress = new List<int>();
+
+            await device.StartBootloaderAsync();
+            var error = await Update(firmwareFile, progress);
+            File.Delete(firmwareFile);
+            SpinWait.SpinUntil(() => progress.Count == frames.Length + 1, 5000);
+
+            Assert.Null(error);
+            Assert.Equal(frames, standIn.Frames.Select(frame => Convert.ToHexString(frame)));
+            Assert.True(progress.Max() == 100, string.Join(", ", progress));
+        }
+
+        [Fact]
+        public async Task AFirmwareFileThatDoesNotExistEndsInFileNotFound()
+        {
+            var error = await Update(Path.Combine(Path.GetTempPath(), "missing-" + Guid.NewGuid() + ".hex"), new List<int>());
+
+            Assert.IsType<FileNotFoundException>(error);
+        }
+
+        private Task<Exception> Update(string firmwareFile, List<int> progress)
+        {
+            var completed = new TaskCompletionSource<Exception>();
+            var updater = new FirmwareUpdater(device, new FileInfo(firmwareFile));
+            updater.ProgressChanged += (sender, e) => { lock (progress) progress.Add(e.ProgressPercentage); };
+            updater.FirmwareUpdateCompleted += (sender, e) => completed.SetResult(e.Error);
+            updater.Start();
+            return completed.Task;
         }
 
         [Fact]
