@@ -14,7 +14,7 @@ namespace IXSALIA.Journal.TDO200.Communication.Tests
     public class ConsecutivelyTaskSchedulerTests
     {
         [Fact]
-        public void QueuedTasksRunOneAtATimeInTheOrderQueued()
+        public async Task QueuedTasksRunOneAtATimeInTheOrderQueued()
         {
             var scheduler = new ConsecutivelyTaskScheduler();
             var order = new List<int>();
@@ -36,7 +36,7 @@ namespace IXSALIA.Journal.TDO200.Communication.Tests
                     running--;
                 }
             }, CancellationToken.None, TaskCreationOptions.None, scheduler)).ToArray();
-            Task.WaitAll(tasks);
+            await Task.WhenAll(tasks);
 
             Assert.Equal(1, mostRunning);
             Assert.Equal(Enumerable.Range(0, 4), order);
