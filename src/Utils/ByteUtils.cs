@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -13,7 +14,7 @@ namespace IXSALIA.Utils
         /// </summary>
         public static string ToHexString(IEnumerable<byte> bytes)
         {
-            return string.Concat(bytes.Select(b => b.ToString("X2")));
+            return Convert.ToHexString(bytes.ToArray());
         }
     }
 }
