@@ -82,6 +82,9 @@ namespace IXSALIA.Journal.TDO200.Communication
         {
             if (isConnected) throw new InvalidOperationException("the device is already connected");
 
+            // releases the port that a failed open or an unplugged device left behind
+            Dispose();
+
             // Line settings are fixed in TDO200ConnectionConsts; only the port name varies.
             serialPort = new SerialPort(
                 com,
@@ -101,9 +104,15 @@ namespace IXSALIA.Journal.TDO200.Communication
         {
             if (!isConnected) throw new InvalidOperationException("the device is already disconnected");
 
-            serialPort.Close();
-            serialPort = null;
-            IsConnected = false;
+            try
+            {
+                serialPort.Close();
+            }
+            finally
+            {
+                serialPort = null;
+                IsConnected = false;
+            }
         }
 
         /// <summary>
@@ -334,8 +343,8 @@ namespace IXSALIA.Journal.TDO200.Communication
                 return 0;
             }
 
-            // received bytes should start with L .. contains 14 non-number bytes, all other bytes are the number
-            if (receivedBytes.Count() < 14 || receivedBytes.First() != 'L')
+            // received bytes should start with L .. 14 prefix bytes, at least one digit of the number and a trailing byte
+            if (receivedBytes.Count() < 16 || receivedBytes.First() != 'L')
             {
                 throw new IOException("the amount of data tuples could not be gotten");
             }
