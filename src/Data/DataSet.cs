@@ -91,7 +91,7 @@ namespace IXSALIA.Journal.TDO200.Communication.Data
 
             // Nine header values are required plus at least one measurement; shorter sets keep the
             // empty defaults.
-            if (all.Length <= 9) return;
+            if (all.Length <= MeasureDataIndex) return;
 
             Number = all[DatasetNumberIndex];
             // The year is sent as two digits; 24 becomes 2024. An invalid month or day throws
@@ -102,9 +102,9 @@ namespace IXSALIA.Journal.TDO200.Communication.Data
             SensorConfiguration = (SensorConfigurationType) all[SensorConfigurationIndex];
 
             // the remaining elements are the data
-            var countOfRemainingData = all.Length - 9;
+            var countOfRemainingData = all.Length - MeasureDataIndex;
             var remainingData = new int[countOfRemainingData];
-            Array.Copy(all, 9, remainingData, 0, countOfRemainingData);
+            Array.Copy(all, MeasureDataIndex, remainingData, 0, countOfRemainingData);
 
             DataTuples = DataTuple.GenerateFromInts(remainingData, Start, MeasuringIntervalInSeconds, SensorConfiguration); 
         }
