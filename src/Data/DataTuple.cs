@@ -37,7 +37,7 @@ namespace IXSALIA.Journal.TDO200.Communication.Data
             IList<DataTuple> tuples = new List<DataTuple>();
             var timeSpan = TimeSpan.FromSeconds(measuringIntervalInSeconds);
             SensorType? currentSensor = null;
-            var carry = start;
+            var timestamp = start;
             var isFirstTuple = true;
 
             foreach (var rawTemperature in rawTuples)
@@ -47,12 +47,12 @@ namespace IXSALIA.Journal.TDO200.Communication.Data
                 // the first tuple keeps the start; then the time advances with every tuple of a single sensor or every pair of both
                 if (!isFirstTuple && (sensorConfiguration != SensorConfigurationType.BothSensorsActive || currentSensor == SensorType.FirstSensor))
                 {
-                    carry += timeSpan;
+                    timestamp += timeSpan;
                 }
 
                 isFirstTuple = false;
 
-                tuples.Add(new DataTuple { Sensor = currentSensor.Value, Timestamp = carry, Temperature = ConvertRawTemperature(rawTemperature) });
+                tuples.Add(new DataTuple { Sensor = currentSensor.Value, Timestamp = timestamp, Temperature = ConvertRawTemperature(rawTemperature) });
             }
 
             return tuples; 
