@@ -258,8 +258,8 @@ namespace IXSALIA.Journal.TDO200.Communication
                 var dataSetsSoFar = DataSet.GenerateFromReadDataSetsAnswerBytes(receivedBytes);
                 alreadyReceivedDataTuples = dataSetsSoFar.SelectMany(dataSet => dataSet.DataTuples).Count();
                 // With a count of zero this gives NaN, but the check below then returns at once.
-                var relativeAmountOfDataSets = (double)alreadyReceivedDataTuples / amountOfDataTuples;
-                TriggerReadDataTuplesEvent(relativeAmountOfDataSets);
+                var relativeAmountOfDataTuples = (double)alreadyReceivedDataTuples / amountOfDataTuples;
+                TriggerReadDataTuplesEvent(relativeAmountOfDataTuples);
 
                 // break the loop when we get all messages on receivedBytes
                 if (amountOfDataTuples <= alreadyReceivedDataTuples)
