@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using IXSALIA.Journal.TDO200.Communication.Data;
 using IXSALIA.Journal.TDO200.Communication.Events;
 using IXSALIA.Journal.TDO200.Communication.FirmwareUpdate;
@@ -24,7 +25,7 @@ namespace IXSALIA.Journal.TDO200.Communication
         void Disconnect();
 
         // updater mode related methods
-        System.Threading.Tasks.Task StartBootloaderAsync();
+        Task StartBootloaderAsync();
         /// <summary>
         /// Updater mode methods bypass the command scheduler, so callers must not mix them with
         /// queued commands running at the same time.
@@ -33,11 +34,11 @@ namespace IXSALIA.Journal.TDO200.Communication
         void SendFrame(IEnumerable<byte> frame);
         byte Read();
 
-        System.Threading.Tasks.Task PerformFactoryResetAsync();
+        Task PerformFactoryResetAsync();
 
-        System.Threading.Tasks.Task<IEnumerable<DataSet>> ReadDataSetsAsync();
-        System.Threading.Tasks.Task<string> ReadFirmwareVersionAsync();
-        System.Threading.Tasks.Task<int> GetAmountOfDataTuplesAsync();
-        System.Threading.Tasks.Task RestoreMeasureDataAsync();
+        Task<IEnumerable<DataSet>> ReadDataSetsAsync();
+        Task<string> ReadFirmwareVersionAsync();
+        Task<int> GetAmountOfDataTuplesAsync();
+        Task RestoreMeasureDataAsync();
     }
 }
