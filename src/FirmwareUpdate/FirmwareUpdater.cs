@@ -80,7 +80,7 @@ namespace IXSALIA.Journal.TDO200.Communication.FirmwareUpdate
                 // length that excludes itself; length bytes 0x00 0x10 give an 18-byte frame.
                 for (int pos = 0; pos < bytes.Length; pos += frameLength)
                 {
-                    // extract the 2-byte lenght value
+                    // extract the 2-byte length value
                     frameLength = (bytes[pos]*256 + bytes[pos + 1]) + 2;
 
                     // report the progress
@@ -99,7 +99,7 @@ namespace IXSALIA.Journal.TDO200.Communication.FirmwareUpdate
 
                     Thread.Sleep(WaitBetweenFrames);
 
-                    if (answer != FirmwareUpdater.Ack)
+                    if (answer != Ack)
                         throw new IOException("Das Firmware-Update konnte nicht durchgeführt werden.");
 
                     updater.ReportProgress(percentFinished);
@@ -121,8 +121,6 @@ namespace IXSALIA.Journal.TDO200.Communication.FirmwareUpdate
 
         private byte[] ReadFirmwareFile()
         {
-            byte[] bytes = null;
-
             if (!File.Exists(FirmwareFile.FullName))
                 throw new FileNotFoundException(FirmwareFile.FullName);
 
@@ -133,7 +131,7 @@ namespace IXSALIA.Journal.TDO200.Communication.FirmwareUpdate
             }
 
             // create byte array for content
-            bytes = new byte[content.Length / 2];
+            var bytes = new byte[content.Length / 2];
 
             // Every two hex characters make one byte; an odd trailing character is ignored, and
             // non-hex text throws FormatException.
